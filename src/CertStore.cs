@@ -59,6 +59,7 @@ namespace LoadCertStoreLib
                 }
             }
             store.Close();
+            totalCerts = collection.Count;
             return collection;
         }
 
