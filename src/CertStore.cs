@@ -42,8 +42,8 @@ namespace LoadCertStoreLib
                     string expDate = null;
                     // Same pattern that ExecuteSignXml requires for its signing time, so these
                     // strings can be passed back unchanged.
-                    effDate = item.NotBefore.ToString("yyyy-MM-dd HH:mm:ss");
-                    expDate = item.NotAfter.ToString("yyyy-MM-dd HH:mm:ss");
+                    effDate = item.NotBefore.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    expDate = item.NotAfter.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     container.Add("serialNumber", serialNumber);
                     container.Add("issuerName", issuer);
                     container.Add("subjectName", subject);
@@ -122,14 +122,15 @@ namespace LoadCertStoreLib
                 // The file name without extension becomes the reference id, so the document must
                 // hold an element with Id "_" plus that name.
                 string uri = Path.GetFileNameWithoutExtension(file.Name);
-                FileStream inputStream = file.OpenRead();
-                byte[] dataXml = CertStore.ReadFile(inputStream);
+                using (FileStream inputStream = file.OpenRead())
+                {
+                  byte[] dataXml = CertStore.ReadFile(inputStream);
 
-                byte[] signedData = SignInvoiceXml.ExecSignData(dataXml, uri, signingNodePath, signingDate, key, cert);
-                // The output keeps the input name and overwrites any earlier signed copy.
-                string filePath = Path.Combine(signedFolder, String.Format("{0}.xml", uri));
-                File.WriteAllBytes(filePath, signedData);
-                inputStream.Close();
+                  byte[] signedData = SignInvoiceXml.ExecSignData(dataXml, uri, signingNodePath, signingDate, key, cert);
+                  // The output keeps the input name and overwrites any earlier signed copy.
+                  string filePath = Path.Combine(signedFolder, String.Format("{0}.xml", uri));
+                  File.WriteAllBytes(filePath, signedData);
+                }
               }
 
 

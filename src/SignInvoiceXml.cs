@@ -9,7 +9,7 @@ using System.Xml;
 namespace LoadCertStoreLib {
   public class SignInvoiceXml {
     /// <summary>
-    /// Returns null on any failure instead of throwing.
+    /// Any failure is thrown on to the caller with its own message.
     /// </summary>
     public static byte[] ExecSignData(byte[] data, String signDataId, String signPathNode,
         DateTime signedDateTime, RSA Key, X509Certificate MSCert) {
@@ -83,7 +83,7 @@ namespace LoadCertStoreLib {
 
       }
       catch (Exception ex) {
-        return null;
+        throw;
       }
 
     }

@@ -105,13 +105,19 @@ namespace LoadCertStoreLib.Tests
             var badTime = CertStore.ExecuteSignXml(folder, "/HDon/DSCKS/NBan", "13/12/2026 09:30", Cert.SerialNumber);
             Assert.Equal("N", badTime["success"]);
             Assert.False(Directory.Exists(Path.Combine(folder, "signed")));
+
+            // The signing error itself reaches "errors": here inv1.xml holds no element with Id "_inv1".
+            File.WriteAllText(Path.Combine(folder, "inv1.xml"), "<HDon><DLHDon Id=\"_other\"/><DSCKS><NBan/></DSCKS></HDon>");
+            var noReference = CertStore.ExecuteSignXml(folder, "/HDon/DSCKS/NBan", "2026-12-13 09:30:00", Cert.SerialNumber);
+            Assert.Equal("N", noReference["success"]);
+            Assert.Contains("reference", noReference["errors"]);
         }
 
         [Fact]
-        public void ExecSignDataGivesNullWhenTheNodePathMatchesNothing()
+        public void ExecSignDataThrowsWhenTheNodePathMatchesNothing()
         {
             byte[] data = File.ReadAllBytes(Path.Combine(InvoiceFolder("inv1"), "inv1.xml"));
-            Assert.Null(SignInvoiceXml.ExecSignData(data, "inv1", "/HDon/Missing", DateTime.Now, RSA.Create(), Cert));
+            Assert.Throws<NullReferenceException>(() => SignInvoiceXml.ExecSignData(data, "inv1", "/HDon/Missing", DateTime.Now, RSA.Create(), Cert));
         }
     }
 }
