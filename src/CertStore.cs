@@ -14,7 +14,6 @@ namespace LoadCertStoreLib
         /// </summary>
         static int Main(String[] args)
         {
-            LoadCertStoreLib.CertStore loader = new LoadCertStoreLib.CertStore();
             CertStore.getCerts();
 
             return 0;
@@ -38,12 +37,10 @@ namespace LoadCertStoreLib
                     string serialNumber = item.SerialNumber;
                     string issuer = item.IssuerName.Name;
                     string subject = item.SubjectName.Name;
-                    string effDate = null;
-                    string expDate = null;
                     // Same pattern that ExecuteSignXml requires for its signing time, so these
                     // strings can be passed back unchanged.
-                    effDate = item.NotBefore.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                    expDate = item.NotAfter.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    string effDate = item.NotBefore.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    string expDate = item.NotAfter.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     container.Add("serialNumber", serialNumber);
                     container.Add("issuerName", issuer);
                     container.Add("subjectName", subject);
@@ -105,7 +102,7 @@ namespace LoadCertStoreLib
 
               // The timestamp must match "yyyy-MM-dd HH:mm:ss" exactly, or parsing throws and no
               // file is signed.
-              DateTime signingDate = System.DateTime.ParseExact(signedTimeFormat, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+              DateTime signingDate = DateTime.ParseExact(signedTimeFormat, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
 
               DirectoryInfo di = new DirectoryInfo(folder);

@@ -24,7 +24,7 @@ namespace LoadCertStoreLib {
         //Signer
         XmlNamespaceManager nsMgr = new XmlNamespaceManager(doc.NameTable);
         SignedXml signedXml = new SignedXml(doc);
-        signedXml.SigningKey = Key as AsymmetricAlgorithm;
+        signedXml.SigningKey = Key;
         signedXml.Signature.Id = "SignatureId";
         Reference reference = new Reference();
         reference.Uri = "#_" + signDataId;
