@@ -40,26 +40,26 @@ namespace LoadCertStoreLib {
         keyInfo.AddClause(keyInfoData);
         signedXml.KeyInfo = keyInfo;
 
-        XmlElement xadesSignedProperties = doc.CreateElement("SignatureProperties", "");
+        XmlElement signatureProperties = doc.CreateElement("SignatureProperties", "");
 
         DataObject dataObject = new DataObject();
         dataObject.Id = "SigningTimeId";
         // The properties element is filled only after it is attached here, but still before
         // ComputeSignature, so the second reference digests the SigningTime as well.
-        dataObject.Data = xadesSignedProperties.SelectNodes(".");
+        dataObject.Data = signatureProperties.SelectNodes(".");
         signedXml.AddObject(dataObject);
 
         // Reference the signing time object
-        Reference xadesSignedProperties_Ref = new Reference();
-        xadesSignedProperties_Ref.Uri = "#SigningTimeId";
+        Reference signingTimeReference = new Reference();
+        signingTimeReference.Uri = "#SigningTimeId";
 
-        signedXml.AddReference(xadesSignedProperties_Ref);
+        signedXml.AddReference(signingTimeReference);
 
 
         XmlElement signingPropertyNode = doc.CreateElement("SignatureProperty");
         signingPropertyNode.SetAttribute("Id", "SignatureProperty");
         signingPropertyNode.SetAttribute("Target", "#" + signedXml.Signature.Id);
-        xadesSignedProperties.AppendChild(signingPropertyNode);
+        signatureProperties.AppendChild(signingPropertyNode);
 
         XmlElement signingTimeNode = doc.CreateElement("SigningTime");
         // "s" gives yyyy-MM-ddTHH:mm:ss with no time zone.
